@@ -1,0 +1,57 @@
+using System;
+using System.Linq;
+using NinjaTrader.Cbi;
+using ObneTix.Souji.AddOns;
+using Xunit;
+
+namespace ObneTix.Tests
+{
+    public class LiveControllerTests
+    {
+        private static (Account sim, Account byProvider, Account real) Accounts()
+        {
+            TestHost.Reset();
+            var es = TestHost.Instrument("ES 12-26", 50);
+            var sim = TestHost.AddAccount("Sim101");
+            var byProvider = TestHost.AddAccount("Practice");
+            var real = TestHost.AddAccount("Live7", Provider.Broker);
+            foreach (var a in new[] { sim, byProvider, real })
+            {
+                TestHost.AddOrder(a, a.Name + "-old", es, OrderState.Accepted, DateTime.Now.AddMinutes(-5));
+                TestHost.AddOrder(a, a.Name + "-new", es, OrderState.Submitted, DateTime.Now);
+                TestHost.AddOrder(a, a.Name + "-done", es, OrderState.Filled, DateTime.Now.AddMinutes(-5));
+                a.Positions.Add(new Position { Instrument = es, MarketPosition = MarketPosition.Long, Quantity = 2 });
+            }
+            return (sim, byProvider, real);
+        }
+
+        [Fact]
+        public void SnapshotListsSimAccountsFirstWithTheirCounts()
+        {
+            Accounts();
+            var rows = new LiveController().Snapshot(30);
+            Assert.Equal(new[] { "Practice", "Sim101", "Live7" }, rows.Select(r => r.Name));
+            Assert.Equal(new[] { true, true, false }, rows.Select(r => r.IsSim));
+            Assert.All(rows, r => Assert.Equal((2, 1, 1), (r.WorkingOrders, r.StuckOrders, r.Positions)));
+        }
+
+        [Fact]
+        public void ActionsChangeSimAccountsAndLeaveTheRealOneUntouched()
+        {
+            var (sim, byProvider, real) = Accounts();
+            var ctl = new LiveController();
+
+            Assert.Equal(2, ctl.SweepStuckSim(30));
+            Assert.Equal(OrderState.Cancelled, sim.Orders[0].OrderState);
+            Assert.Equal(OrderState.Submitted, sim.Orders[1].OrderState);
+            Assert.Equal((1, 1), (ctl.CancelWorking("sim101"), ctl.Flatten("Sim101")));
+            Assert.Equal(0, sim.Positions[0].Quantity);
+            Assert.Equal((2, 1, 1), ctl.PrepSimSession());
+            Assert.Equal(MarketPosition.Flat, byProvider.Positions[0].MarketPosition);
+
+            Assert.Equal((0, 0), (ctl.CancelWorking("Live7"), ctl.Flatten("Live7")));
+            Assert.Equal(new[] { OrderState.Accepted, OrderState.Submitted, OrderState.Filled }, real.Orders.Select(o => o.OrderState).ToArray());
+            Assert.Equal(2, real.Positions[0].Quantity);
+        }
+    }
+}
