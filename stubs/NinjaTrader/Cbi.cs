@@ -1,7 +1,7 @@
 // Stand-in for NinjaTrader 8's account and order API (NinjaTrader.Cbi), the host program that
 // loads the ObneTix add-ons. It is not NinjaTrader: it holds only the members ObneTix calls, and
-// a caller plays the host by putting accounts into Account.All, giving them orders and positions
-// and raising their updates. Cancel and Flatten change those orders and positions.
+// a caller plays the host by putting accounts into Account.All, giving them orders, positions and
+// fills and raising their updates. Cancel and Flatten change those orders and positions.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,8 +30,18 @@ namespace NinjaTrader.Cbi
         public Connection Connection { get; set; }
         public List<Order> Orders { get; } = new List<Order>();
         public List<Position> Positions { get; } = new List<Position>();
+        public List<Execution> Executions { get; } = new List<Execution>();
 
         public event EventHandler<OrderEventArgs> OrderUpdate;
+        public event EventHandler<ExecutionEventArgs> ExecutionUpdate;
+
+        /// <summary>Records a fill and raises ExecutionUpdate, as the host does for a new fill.</summary>
+        public void AddExecution(Execution execution)
+        {
+            execution.Account = this;
+            Executions.Add(execution);
+            ExecutionUpdate?.Invoke(this, new ExecutionEventArgs { Execution = execution });
+        }
 
         /// <summary>Raises OrderUpdate as the host does when an order changes state.</summary>
         public void RaiseOrderUpdate(Order order)
@@ -75,6 +85,24 @@ namespace NinjaTrader.Cbi
     {
         public Order Order { get; set; }
         public OrderState OrderState { get; set; }
+    }
+
+    public class Execution
+    {
+        public string ExecutionId { get; set; } = "";
+        public Account Account { get; set; }
+        public Instrument Instrument { get; set; }
+        /// <summary>In the host's time zone (Globals.GeneralOptions.TimeZoneInfo).</summary>
+        public DateTime Time { get; set; }
+        /// <summary>Long for a buy, Short for a sell.</summary>
+        public MarketPosition MarketPosition { get; set; }
+        public int Quantity { get; set; }
+        public double Price { get; set; }
+    }
+
+    public class ExecutionEventArgs : EventArgs
+    {
+        public Execution Execution { get; set; }
     }
 
     public class Position

@@ -12,9 +12,9 @@ namespace ObneTix.Tests
         {
             TestHost.Reset();
             var es = TestHost.Instrument("ES 12-26", 50);
-            var sim = TestHost.AddAccount("Sim101");
-            var byProvider = TestHost.AddAccount("Practice");
-            var real = TestHost.AddAccount("Live7", Provider.Broker);
+            var (sim, real) = (TestHost.Sim101, TestHost.Live7);
+            var byProvider = TestHost.NewAccount("Practice");
+            Account.All.Add(byProvider);
             foreach (var a in new[] { sim, byProvider, real })
             {
                 TestHost.AddOrder(a, a.Name + "-old", es, OrderState.Accepted, DateTime.Now.AddMinutes(-5));
@@ -30,9 +30,10 @@ namespace ObneTix.Tests
         {
             Accounts();
             var rows = new LiveController().Snapshot(30);
-            Assert.Equal(new[] { "Practice", "Sim101", "Live7" }, rows.Select(r => r.Name));
-            Assert.Equal(new[] { true, true, false }, rows.Select(r => r.IsSim));
-            Assert.All(rows, r => Assert.Equal((2, 1, 1), (r.WorkingOrders, r.StuckOrders, r.Positions)));
+            Assert.Equal(new[] { "Practice", "Sim101", "Sim102", "Live7" }, rows.Select(r => r.Name));
+            Assert.Equal(new[] { true, true, true, false }, rows.Select(r => r.IsSim));
+            Assert.Equal(new[] { (2, 1, 1), (2, 1, 1), (0, 0, 0), (2, 1, 1) },
+                rows.Select(r => (r.WorkingOrders, r.StuckOrders, r.Positions)));
         }
 
         [Fact]
@@ -46,7 +47,7 @@ namespace ObneTix.Tests
             Assert.Equal(OrderState.Submitted, sim.Orders[1].OrderState);
             Assert.Equal((1, 1), (ctl.CancelWorking("sim101"), ctl.Flatten("Sim101")));
             Assert.Equal(0, sim.Positions[0].Quantity);
-            Assert.Equal((2, 1, 1), ctl.PrepSimSession());
+            Assert.Equal((3, 1, 1), ctl.PrepSimSession());
             Assert.Equal(MarketPosition.Flat, byProvider.Positions[0].MarketPosition);
 
             Assert.Equal((0, 0), (ctl.CancelWorking("Live7"), ctl.Flatten("Live7")));

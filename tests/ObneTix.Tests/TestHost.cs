@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Windows.Threading;
 using NinjaTrader.Cbi;
+using ObneTix.Trades.Capture;
 using Xunit;
 
 // Every test shares the one Documents folder and NinjaTrader's Account.All, so none run at once.
@@ -14,18 +16,47 @@ namespace ObneTix.Tests
         public static readonly string Nt8 = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.Personal), "NinjaTrader 8");
 
-        /// <summary>Clears the Documents\NinjaTrader 8 folder and the host's accounts.</summary>
+        /// <summary>The host's accounts. They stay the same objects for the whole run because the
+        /// process-wide TradeRegister hooks accounts once, by name.</summary>
+        public static readonly Account Sim101 = NewAccount("Sim101"), Sim102 = NewAccount("Sim102"),
+                                       Live7 = NewAccount("Live7", Provider.Broker);
+
+        /// <summary>Clears the Documents\NinjaTrader 8 folder, and leaves the host with its three
+        /// accounts, without orders, positions or fills.</summary>
         public static void Reset()
         {
             if (Directory.Exists(Nt8)) Directory.Delete(Nt8, true);
             Account.All.Clear();
+            foreach (var a in new[] { Sim101, Sim102, Live7 })
+            {
+                a.Orders.Clear();
+                a.Positions.Clear();
+                a.Executions.Clear();
+                Account.All.Add(a);
+            }
         }
 
-        public static Account AddAccount(string name, Provider provider = Provider.Simulation)
+        /// <summary>Starts the process-wide register (once) as Hansei does.</summary>
+        public static TradeRegister StartRegister()
         {
-            var a = new Account { Name = name, Provider = provider, Connection = new Connection() };
-            Account.All.Add(a);
-            return a;
+            TradeRegister.Shared.Start(Dispatcher.CurrentDispatcher);
+            return TradeRegister.Shared;
+        }
+
+        public static Account NewAccount(string name, Provider provider = Provider.Simulation)
+        {
+            return new Account { Name = name, Provider = provider, Connection = new Connection() };
+        }
+
+        /// <summary>Reports a fill on the account as the host does.</summary>
+        public static void Fill(Account a, string id, Instrument i, DateTimeOffset utc, bool buy, int qty, double price)
+        {
+            a.AddExecution(new NinjaTrader.Cbi.Execution
+            {
+                ExecutionId = id, Instrument = i, Quantity = qty, Price = price,
+                Time = TimeZoneInfo.ConvertTime(utc, PreciseExcursion.NtTimeZone()).DateTime,
+                MarketPosition = buy ? MarketPosition.Long : MarketPosition.Short
+            });
         }
 
         public static Instrument Instrument(string name, double pointValue)
