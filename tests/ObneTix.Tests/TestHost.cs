@@ -1,7 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Threading;
 using NinjaTrader.Cbi;
+using ObneTix.Hansei.AddOns;
+using ObneTix.Licensing;
 using ObneTix.Trades.Capture;
 using Xunit;
 
@@ -41,6 +48,40 @@ namespace ObneTix.Tests
         {
             TradeRegister.Shared.Start(Dispatcher.CurrentDispatcher);
             return TradeRegister.Shared;
+        }
+
+        /// <summary>A Hansei service of the test's own, started as the add-on starts it.</summary>
+        public static HanseiService Hansei(ILicenseProvider license = null)
+        {
+            var service = new HanseiService(new LocalStore());
+            service.Start(Dispatcher.CurrentDispatcher, license ?? Unlicensed());
+            return service;
+        }
+
+        /// <summary>A fresh install's license; its platform refuses every license request.</summary>
+        public static PlatformLicense Unlicensed(Server server = null)
+        {
+            return new PlatformLicense("hansei", "fp", Path.Combine(Nt8, "ObneTix", "prod", "hansei"),
+                new HttpClient(server ?? Server.Refusing()));
+        }
+
+        /// <summary>Answers the platform client's requests and keeps each request and its body.</summary>
+        public sealed class Server : HttpMessageHandler
+        {
+            private readonly HttpStatusCode _status;
+            private readonly string _answer;
+            public readonly List<(HttpRequestMessage Request, byte[] Body)> Requests = new List<(HttpRequestMessage, byte[])>();
+
+            public Server(HttpStatusCode status, string answer) { _status = status; _answer = answer; }
+
+            /// <summary>A license server that refuses every key.</summary>
+            public static Server Refusing() => new Server(HttpStatusCode.BadRequest, "{\"error\":\"key_invalid\"}");
+
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+            {
+                Requests.Add((request, request.Content == null ? new byte[0] : await request.Content.ReadAsByteArrayAsync()));
+                return new HttpResponseMessage(_status) { Content = new StringContent(_answer) };
+            }
         }
 
         public static Account NewAccount(string name, Provider provider = Provider.Simulation)

@@ -14,6 +14,9 @@ namespace ObneTix.Wpf.Activation
     /// </summary>
     public static class LicenseExpiredNotice
     {
+        /// <summary>Where "Renew / Buy" sends the customer.</summary>
+        public const string RenewUrl = "https://app.obnetix.example";
+
         private static bool _shownThisSession;
 
         /// <param name="owner">a top-level window to sit over; null (before the
@@ -119,7 +122,7 @@ namespace ObneTix.Wpf.Activation
             var renew = Btn("Renew / Buy", true);
             renew.Click += (_, _) =>
             {
-                try { Process.Start(new System.Diagnostics.ProcessStartInfo("https://app.obnetix.example") { UseShellExecute = true }); }
+                try { Process.Start(new System.Diagnostics.ProcessStartInfo(RenewUrl) { UseShellExecute = true }); }
                 catch { }
                 win.Close();
             };
