@@ -52,7 +52,9 @@ namespace ObneTix.Hansei.AddOns
             SyncLicense();
             license.StateChanged += (_, _) => OnUi(SyncLicense);
             Vm.UpgradeUrl = ObneTix.Wpf.Activation.LicenseExpiredNotice.RenewUrl;
+            StartReview();
             BuildToday();
+            BuildReview();
             _timer = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = TimeSpan.FromSeconds(10) };
             _timer.Tick += (_, _) => { try { Tick(); } catch { } };
             _timer.Start();
@@ -63,6 +65,7 @@ namespace ObneTix.Hansei.AddOns
             // A new day or session starts a fresh checklist.
             if (TradeCapture.GateAnchor(PerSession) != _anchor)
                 BuildToday();
+            TickReview();
         }
 
         private bool PerSession => _settings.LockoutScope == "Per trading session";

@@ -143,11 +143,90 @@ namespace ObneTix.Hansei.AddOns.Views
             return box;
         }
 
-        private UIElement ReviewTab(ReviewVm review) => Label("Review");
         private UIElement JournalTab(JournalVm journal) => Label("Journal");
         private UIElement FineTuneTab(FineTuneVm fineTune) => Label("Fine-tune");
 
+        // ------------------------------------------------------------------ Review
+
+        private UIElement ReviewTab(ReviewVm review)
+        {
+            var page = new StackPanel { Margin = new Thickness(10) };
+            var title = Row();
+            title.Children.Add(Text(review, nameof(ReviewVm.TemplateName), 16, Cream));
+            title.Children.Add(Text(review, nameof(ReviewVm.TradingDay), 12, Muted, new Thickness(10, 4, 0, 0)));
+            page.Children.Add(title);
+            page.Children.Add(Repeat(review.Items, ItemEditor));
+            page.Children.Add(Label("Notes"));
+            page.Children.Add(Bind(new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 60 },
+                TextBox.TextProperty, review, nameof(ReviewVm.Notes), BindingMode.TwoWay));
+
+            var filters = Row();
+            filters.Children.Add(Shown(AccountPicker(review.AccountOptions, review, nameof(ReviewVm.SelectedAccount)), review, nameof(ReviewVm.HasAccounts)));
+            filters.Children.Add(Bind(new CheckBox { Content = "Include sim accounts", Foreground = Cream, Margin = new Thickness(12, 4, 0, 0) },
+                ToggleButton.IsCheckedProperty, review, nameof(ReviewVm.IncludeSim), BindingMode.TwoWay));
+            page.Children.Add(filters);
+
+            var totals = Row();
+            totals.Children.Add(Tone(Text(review, nameof(ReviewVm.PnlText), 16), review, nameof(ReviewVm.PnlPositive)));
+            totals.Children.Add(Text(review, nameof(ReviewVm.TradeSummary), 12, Muted, new Thickness(12, 4, 0, 0)));
+            page.Children.Add(totals);
+            page.Children.Add(Repeat(review.Trades, TradeRow));
+
+            var save = Btn("", () => Service.SaveReview(), primary: true);
+            Bind(save, ContentProperty, review, nameof(ReviewVm.SaveLabel));
+            page.Children.Add(save);
+
+            var coach = Card();
+            var lines = new StackPanel();
+            var ask = Btn("Ask Sensei about today", async () => await Service.AskCoachAsync());
+            Bind(ask, IsEnabledProperty, review, nameof(ReviewVm.CanCoach));
+            lines.Children.Add(ask);
+            lines.Children.Add(Shown(Text(review, nameof(ReviewVm.CoachText)), review, nameof(ReviewVm.HasCoach)));
+            coach.Child = lines;
+            page.Children.Add(coach);
+            return page;
+        }
+
+        /// <summary>One trade: what, when, P&amp;L, excursion, account and its tags.</summary>
+        private static UIElement TradeRow(TradeRowVm row)
+        {
+            var card = Card();
+            var lines = new StackPanel();
+            var top = Row();
+            top.Children.Add(Label(row.TimeText + "   " + row.Instrument + "   " + row.Side + " " + row.Quantity
+                                   + "   " + row.EntryText + " -> " + row.ExitText, Cream));
+            top.Children.Add(new TextBlock { Text = row.PnlText, Foreground = row.PnlPositive ? Good : Verm, Margin = new Thickness(12, 0, 0, 0) });
+            if (row.HasExcursion) top.Children.Add(Label("   MFE " + row.MfeText + "   MAE " + row.MaeText));
+            if (row.HasAccount) top.Children.Add(Label("   " + row.AccountText, row.IsSim ? Gold : Muted));
+            lines.Children.Add(top);
+            var tags = new WrapPanel();
+            foreach (var tag in row.Tags)
+                tags.Children.Add(Bind(new CheckBox { Content = tag.Name, IsEnabled = tag.Editable, Foreground = Cream, Margin = new Thickness(0, 2, 12, 2) },
+                    ToggleButton.IsCheckedProperty, tag, nameof(TradeTagVm.On), BindingMode.TwoWay));
+            foreach (var auto in row.AutoTags)
+                tags.Children.Add(new TextBlock { Text = auto, Foreground = Verm, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 2, 12, 2) });
+            lines.Children.Add(tags);
+            card.Child = lines;
+            return card;
+        }
+
+        private static ComboBox AccountPicker(ObservableCollection<string> options, object source, string selected)
+            => Bind(new ComboBox { ItemsSource = options, MinWidth = 160 }, Selector.SelectedItemProperty, source, selected, BindingMode.TwoWay);
+
         // ------------------------------------------------------------------ building blocks
+
+        /// <summary>Colours the text green while the source's flag is true, else red.</summary>
+        private static TextBlock Tone(TextBlock text, object source, string flag)
+        {
+            var style = new Style(typeof(TextBlock));
+            style.Setters.Add(new Setter(TextBlock.ForegroundProperty, Verm));
+            var up = new DataTrigger { Binding = new Binding(flag) { Source = source }, Value = true };
+            up.Setters.Add(new Setter(TextBlock.ForegroundProperty, Good));
+            style.Triggers.Add(up);
+            text.ClearValue(TextBlock.ForegroundProperty);
+            text.Style = style;
+            return text;
+        }
 
         /// <summary>Binds a property of the element to a path on the source.</summary>
         private static T Bind<T>(T element, DependencyProperty property, object source, string path,
