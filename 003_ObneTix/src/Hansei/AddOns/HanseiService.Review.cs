@@ -58,6 +58,8 @@ namespace ObneTix.Hansei.AddOns
         {
             if (TradeCapture.TodayKey() != _reviewDay) BuildReview();
             else if (TradesSeen() != _tradesSeen) RefreshTrades();
+            else return;
+            RefreshJournal();
         }
 
         private string TradesSeen()
@@ -173,6 +175,7 @@ namespace ObneTix.Hansei.AddOns
             entry.TradeTags = _tradeTags.ToDictionary(kv => kv.Key, kv => kv.Value.ToList());
             _store.UpsertEntry(entry);
             review.Saved = true;
+            RefreshJournal();
         }
 
         /// <summary>Sends the day's review to the hosted coach and shows the reply.</summary>
@@ -188,22 +191,22 @@ namespace ObneTix.Hansei.AddOns
                 text.AppendLine("Notes: " + review.Notes);
                 foreach (var row in review.Trades)
                     text.AppendLine($"{row.Instrument} {row.Side} {row.Quantity} {row.PnlText} {string.Join(", ", row.Tags.Where(t => t.On).Select(t => t.Name).Concat(row.AutoTags))}");
-                review.CoachText = await AskSenseiAsync(text.ToString());
+                review.CoachText = (await AskSenseiAsync(text.ToString())).text;
                 review.HasCoach = true;
             }
             finally { review.CoachBusy = false; }
         }
 
         /// <summary>One prompt to the hosted coach, behind the license: its reply, or what stopped it.</summary>
-        private async Task<string> AskSenseiAsync(string prompt)
+        private async Task<(bool ok, string text)> AskSenseiAsync(string prompt)
         {
-            if (!_license.Current.IsUsable) return CloudOnly;
+            if (!_license.Current.IsUsable) return (false, CloudOnly);
             var messages = JsonSerializer.Serialize(new { messages = new[] { new { role = "user", content = prompt } } });
             var reply = await _license.SenseiProxyAsync(messages);
-            if (reply == null) return CloudOnly;
+            if (reply == null) return (false, CloudOnly);
             return reply.Status >= 200 && reply.Status < 300
-                ? reply.Body
-                : "Sensei could not answer right now (HTTP " + reply.Status + "). Try again later.";
+                ? (true, reply.Body)
+                : (false, "Sensei could not answer right now (HTTP " + reply.Status + "). Try again later.");
         }
 
         /// <summary>"Prompt: answer" for each answered item.</summary>

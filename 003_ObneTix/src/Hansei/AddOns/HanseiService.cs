@@ -53,8 +53,10 @@ namespace ObneTix.Hansei.AddOns
             license.StateChanged += (_, _) => OnUi(SyncLicense);
             Vm.UpgradeUrl = ObneTix.Wpf.Activation.LicenseExpiredNotice.RenewUrl;
             StartReview();
+            StartJournal();
             BuildToday();
             BuildReview();
+            RefreshJournal();
             _timer = new DispatcherTimer(DispatcherPriority.Background, dispatcher) { Interval = TimeSpan.FromSeconds(10) };
             _timer.Tick += (_, _) => { try { Tick(); } catch { } };
             _timer.Start();
@@ -83,6 +85,7 @@ namespace ObneTix.Hansei.AddOns
         private void SyncLicense()
         {
             Vm.CloudEnabled = Vm.Journal.CloudEnabled = _license.Current.IsUsable;
+            RefreshJournal();
         }
 
         /// <summary>Settings and templates: the pre and post templates the settings name, else the
@@ -192,6 +195,7 @@ namespace ObneTix.Hansei.AddOns
             today.Submitted = true;
             today.Cleared = cleared;
             UpdateToday();
+            RefreshJournal();
             return true;
         }
     }

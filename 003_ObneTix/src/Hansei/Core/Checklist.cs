@@ -69,8 +69,9 @@ namespace ObneTix.Hansei.Core
         public int ReadinessScore { get; set; }
         public bool Cleared { get; set; }
 
-        // Post-market: the trader's notes and each trade's tags, by trade key.
+        // Post-market: the trader's notes, each trade's tags by trade key, and Sensei's day review.
         public string Notes { get; set; } = "";
         public Dictionary<string, List<string>> TradeTags { get; set; } = new Dictionary<string, List<string>>();
+        public string SenseiReview { get; set; } = "";
     }
 }

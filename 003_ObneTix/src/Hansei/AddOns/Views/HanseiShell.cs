@@ -143,7 +143,6 @@ namespace ObneTix.Hansei.AddOns.Views
             return box;
         }
 
-        private UIElement JournalTab(JournalVm journal) => Label("Journal");
         private UIElement FineTuneTab(FineTuneVm fineTune) => Label("Fine-tune");
 
         // ------------------------------------------------------------------ Review
@@ -212,6 +211,136 @@ namespace ObneTix.Hansei.AddOns.Views
 
         private static ComboBox AccountPicker(ObservableCollection<string> options, object source, string selected)
             => Bind(new ComboBox { ItemsSource = options, MinWidth = 160 }, Selector.SelectedItemProperty, source, selected, BindingMode.TwoWay);
+
+        // ------------------------------------------------------------------ Journal
+
+        private UIElement JournalTab(JournalVm journal)
+        {
+            var page = new StackPanel { Margin = new Thickness(10) };
+            var nav = Row();
+            nav.Children.Add(Btn("<", () => Service.PreviousMonth()));
+            nav.Children.Add(Text(journal, nameof(JournalVm.MonthLabel), 16, Cream, new Thickness(6, 6, 6, 0)));
+            nav.Children.Add(Btn(">", () => Service.NextMonth()));
+            nav.Children.Add(Radio("P&L", "calendar", journal, nameof(JournalVm.CalPnl)));
+            nav.Children.Add(Radio("Month", "calendar", journal, nameof(JournalVm.CalMonth)));
+            nav.Children.Add(Shown(AccountPicker(journal.AccountOptions, journal, nameof(JournalVm.SelectedAccount)), journal, nameof(JournalVm.HasAccounts)));
+            page.Children.Add(nav);
+
+            var weekdays = new UniformGrid { Columns = 7 };
+            foreach (var d in new[] { "Sun", "Mon", "Tue", "Wed", "Thu", "Fri", "Sat" })
+                weekdays.Children.Add(Label(d));
+            page.Children.Add(weekdays);
+            page.Children.Add(Repeat(journal.Calendar, CalendarCell, new UniformGrid { Columns = 7 }));
+
+            page.Children.Add(Repeat(journal.Tiles, t => Figure(t.Num, t.Label, t.Tone), new WrapPanel { Margin = new Thickness(0, 8, 0, 0) }));
+            page.Children.Add(Text(journal, nameof(JournalVm.MetricsScope), 12, Muted));
+            page.Children.Add(Shown(Repeat(journal.Metrics, m => Figure(m.Value, m.Label, m.Tone), new WrapPanel()), journal, nameof(JournalVm.HasMetrics)));
+            page.Children.Add(Shown(Text(journal, nameof(JournalVm.MetricsEmpty), 12, Muted), journal, nameof(JournalVm.NoMetrics)));
+            page.Children.Add(Shown(Repeat(journal.Analytics, AnalyticsBar), journal, nameof(JournalVm.ShowAnalytics)));
+            page.Children.Add(Shown(Label("P&L by instrument and by tag comes with Hansei Cloud."), journal, nameof(JournalVm.ShowAnalyticsLocked)));
+
+            var day = new StackPanel();
+            day.Children.Add(Text(journal, nameof(JournalVm.SelectedTitle), 16, Cream));
+            day.Children.Add(Shown(Tone(Text(journal, nameof(JournalVm.DayMeta)), journal, nameof(JournalVm.DayMetaPositive)), journal, nameof(JournalVm.HasDayMeta)));
+            day.Children.Add(Shown(Text(journal, nameof(JournalVm.NoTradeReason), 12, Gold), journal, nameof(JournalVm.HasNoTrade)));
+            day.Children.Add(Shown(Label("Nothing was recorded on this day."), journal, nameof(JournalVm.DayEmpty)));
+            foreach (var (title, text, flag) in new[]
+            {
+                ("Pre-market", nameof(JournalVm.PrePanel), nameof(JournalVm.HasPrePanel)),
+                ("Post-market", nameof(JournalVm.PostPanel), nameof(JournalVm.HasPostPanel)),
+                ("My review", nameof(JournalVm.OwnReview), nameof(JournalVm.HasOwnReview)),
+            })
+            {
+                var panel = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
+                panel.Children.Add(Label(title, Gold));
+                panel.Children.Add(Text(journal, text));
+                day.Children.Add(Shown(panel, journal, flag));
+            }
+            var tradesHead = Row();
+            tradesHead.Children.Add(Text(journal, nameof(JournalVm.TradesHeader), 12, Cream, new Thickness(0, 4, 10, 0)));
+            tradesHead.Children.Add(Bind(new ComboBox { ItemsSource = journal.TradeSortOptions, MinWidth = 150 },
+                Selector.SelectedItemProperty, journal, nameof(JournalVm.TradeSort), BindingMode.TwoWay));
+            day.Children.Add(tradesHead);
+            day.Children.Add(Shown(Repeat(journal.SelectedTrades, TradeRow), journal, nameof(JournalVm.HasTrades)));
+            day.Children.Add(Shown(Text(journal, nameof(JournalVm.TradesEmpty), 12, Muted), journal, nameof(JournalVm.HasTradesEmpty)));
+            day.Children.Add(Shown(Text(journal, nameof(JournalVm.MoreText), 12, Muted), journal, nameof(JournalVm.HasMore)));
+
+            var sensei = Btn("", async () => await Service.AskSenseiDayAsync());
+            Bind(sensei, ContentProperty, journal, nameof(JournalVm.SenseiBtnText));
+            Bind(sensei, IsEnabledProperty, journal, nameof(JournalVm.SenseiBusy), converter: new Not());
+            day.Children.Add(sensei);
+            day.Children.Add(Text(journal, nameof(JournalVm.SenseiHint), 11, Muted));
+            day.Children.Add(Shown(Text(journal, nameof(JournalVm.SenseiText)), journal, nameof(JournalVm.HasSenseiReview)));
+            var card = Card();
+            card.Child = day;
+            page.Children.Add(Shown(card, journal, nameof(JournalVm.HasSelection)));
+            return page;
+        }
+
+        private static UIElement CalendarCell(JrCalCellVm c)
+        {
+            var cell = new Border
+            {
+                Margin = new Thickness(2), Padding = new Thickness(6), MinHeight = 54, CornerRadius = new CornerRadius(6),
+                Background = c.Up ? New("#1E3A2E") : c.Down ? New("#3A1E1E") : Panel,
+                BorderBrush = c.IsSelected ? Gold : Line, BorderThickness = new Thickness(c.IsSelected ? 2 : 1),
+                Opacity = c.InMonth ? 1 : 0.4,
+                Cursor = c.Clickable ? System.Windows.Input.Cursors.Hand : null
+            };
+            var lines = new StackPanel();
+            lines.Children.Add(Label(c.DayNumber, Cream));
+            if (c.ShowPnl) lines.Children.Add(Label(c.PnlText, c.Up ? Good : c.Down ? Verm : Cream));
+            if (c.ShowFlat) lines.Children.Add(Label(c.FlatText));
+            var dots = Row();
+            foreach (var (on, brush) in new[] { (c.JournalDot, Gold), (c.ReviewDot, Good), (c.BreakDot, Verm) })
+                if (on) dots.Children.Add(new TextBlock { Text = "\u25CF ", Foreground = brush, FontSize = 10 });
+            lines.Children.Add(dots);
+            cell.Child = lines;
+            if (c.Clickable) cell.MouseLeftButtonUp += (_, _) => Service.SelectDay(c.TradingDay);
+            return cell;
+        }
+
+        /// <summary>A month figure: its number over its label, coloured by tone.</summary>
+        private static UIElement Figure(string value, string label, string tone)
+        {
+            var card = Card();
+            card.Margin = new Thickness(0, 4, 8, 4);
+            var lines = new StackPanel();
+            lines.Children.Add(new TextBlock { Text = value, FontSize = 16, Foreground = tone == "up" ? Good : tone == "down" ? Verm : Cream });
+            lines.Children.Add(Label(label));
+            card.Child = lines;
+            return card;
+        }
+
+        private static UIElement AnalyticsBar(JrBarVm bar)
+        {
+            var row = new Grid { Margin = new Thickness(0, 2, 0, 2) };
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(140) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(90) });
+            row.Children.Add(Label(bar.Label, Cream));
+            var track = new Grid();
+            track.ColumnDefinitions.Add(new ColumnDefinition { Width = bar.Fill });
+            track.ColumnDefinitions.Add(new ColumnDefinition { Width = bar.Rest });
+            track.Children.Add(new Border { Background = bar.Good ? Good : Verm, Height = 10, CornerRadius = new CornerRadius(3) });
+            Grid.SetColumn(track, 1);
+            row.Children.Add(track);
+            var value = Label(bar.ValueText, bar.Good ? Good : Verm);
+            value.Margin = new Thickness(8, 0, 0, 0);
+            Grid.SetColumn(value, 2);
+            row.Children.Add(value);
+            return row;
+        }
+
+        private static RadioButton Radio(string text, string group, object source, string path)
+            => Bind(new RadioButton { Content = text, GroupName = group, Foreground = Cream, Margin = new Thickness(12, 6, 0, 0) },
+                ToggleButton.IsCheckedProperty, source, path, BindingMode.TwoWay);
+
+        private sealed class Not : IValueConverter
+        {
+            public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => !(value is true);
+            public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => !(value is true);
+        }
 
         // ------------------------------------------------------------------ building blocks
 
