@@ -54,6 +54,8 @@ namespace ObneTix.Hansei.AddOns
             Vm.UpgradeUrl = ObneTix.Wpf.Activation.LicenseExpiredNotice.RenewUrl;
             StartReview();
             StartJournal();
+            StartFineTune();
+            LoadFineTune();
             BuildToday();
             BuildReview();
             RefreshJournal();
@@ -68,6 +70,7 @@ namespace ObneTix.Hansei.AddOns
             if (TradeCapture.GateAnchor(PerSession) != _anchor)
                 BuildToday();
             TickReview();
+            TickTiltProof(DateTimeOffset.UtcNow);
         }
 
         private bool PerSession => _settings.LockoutScope == "Per trading session";

@@ -105,7 +105,7 @@ namespace ObneTix.Hansei.AddOns.Views
             string prompt = item.Prompt + (item.Required ? "  *" : "");
             if (item.IsCheckLike)
             {
-                box.Children.Add(Bind(new CheckBox { Content = prompt, Foreground = Cream }, ToggleButton.IsCheckedProperty, item, nameof(ItemVm.BoolValue), BindingMode.TwoWay));
+                box.Children.Add(Check(prompt, item, nameof(ItemVm.BoolValue)));
                 return box;
             }
             box.Children.Add(Label(prompt, Cream));
@@ -143,7 +143,6 @@ namespace ObneTix.Hansei.AddOns.Views
             return box;
         }
 
-        private UIElement FineTuneTab(FineTuneVm fineTune) => Label("Fine-tune");
 
         // ------------------------------------------------------------------ Review
 
@@ -341,6 +340,149 @@ namespace ObneTix.Hansei.AddOns.Views
             public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => !(value is true);
             public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => !(value is true);
         }
+
+        // ------------------------------------------------------------------ Fine-tune
+
+        private UIElement FineTuneTab(FineTuneVm ft)
+        {
+            const string gate = nameof(FineTuneVm.ControlsEnabled);
+            var page = new StackPanel { Margin = new Thickness(10) };
+            var phases = Row();
+            phases.Children.Add(Radio("Pre-market", "phase", ft, nameof(FineTuneVm.EditingPre)));
+            phases.Children.Add(Radio("Post-market", "phase", ft, nameof(FineTuneVm.EditingPost)));
+            page.Children.Add(phases);
+            page.Children.Add(Text(ft, nameof(FineTuneVm.EditingPhaseLabel), 16, Cream, new Thickness(0, 6, 0, 0)));
+            page.Children.Add(Repeat(ft.Items, EditRow));
+
+            var readiness = Row();
+            readiness.Children.Add(Bind(Check("Score my readiness", ft, nameof(FineTuneVm.ReadinessEnabled)), IsEnabledProperty, ft, gate));
+            readiness.Children.Add(Label("   threshold "));
+            var threshold = Bind(new Slider { Minimum = 0, Maximum = 100, Width = 160, IsSnapToTickEnabled = true, TickFrequency = 5 },
+                RangeBase.ValueProperty, ft, nameof(FineTuneVm.Threshold), BindingMode.TwoWay);
+            readiness.Children.Add(Bind(threshold, IsEnabledProperty, ft, gate));
+            readiness.Children.Add(Text(ft, nameof(FineTuneVm.Threshold), 12, Gold, new Thickness(6, 0, 0, 0)));
+            page.Children.Add(Shown(readiness, ft, nameof(FineTuneVm.EditingPre)));
+
+            var library = Card();
+            var lib = new StackPanel();
+            lib.Children.Add(Label("Item library", Gold));
+            lib.Children.Add(Bind(new TextBox { MinWidth = 200 }, TextBox.TextProperty, ft, nameof(FineTuneVm.LibrarySearch), BindingMode.TwoWay));
+            lib.Children.Add(Repeat(ft.Library, group =>
+            {
+                var g = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
+                g.Children.Add(Label(group.Category, Cream));
+                var cards = new WrapPanel();
+                foreach (var card in group.Items)
+                    cards.Children.Add(Btn("+ " + card.Prompt + "  (" + card.TypeLabel + ")", () => Service.AddFromLibrary(card)));
+                g.Children.Add(cards);
+                return g;
+            }));
+            lib.Children.Add(Shown(Label("No library items match."), ft, nameof(FineTuneVm.LibraryEmpty)));
+            library.Child = lib;
+            page.Children.Add(library);
+
+            var form = Card();
+            var add = new StackPanel();
+            add.Children.Add(Label("New item", Gold));
+            add.Children.Add(Bind(new TextBox(), TextBox.TextProperty, ft, nameof(FineTuneVm.NewPrompt), BindingMode.TwoWay));
+            add.Children.Add(Bind(new ComboBox { ItemsSource = ft.NewTypeChoices, MinWidth = 160, HorizontalAlignment = HorizontalAlignment.Left },
+                Selector.SelectedItemProperty, ft, nameof(FineTuneVm.NewType), BindingMode.TwoWay));
+            var labels = Row();
+            labels.Children.Add(Bind(new TextBox { MinWidth = 120 }, TextBox.TextProperty, ft, nameof(FineTuneVm.NewScaleMinLabel), BindingMode.TwoWay));
+            labels.Children.Add(Bind(new TextBox { MinWidth = 120, Margin = new Thickness(8, 0, 0, 0) }, TextBox.TextProperty, ft, nameof(FineTuneVm.NewScaleMaxLabel), BindingMode.TwoWay));
+            add.Children.Add(Shown(labels, ft, nameof(FineTuneVm.NewIsScale)));
+            var scoring = Row();
+            scoring.Children.Add(Check("Scored", ft, nameof(FineTuneVm.NewScored)));
+            scoring.Children.Add(Check("Can block the day", ft, nameof(FineTuneVm.NewCanBlock)));
+            add.Children.Add(Shown(scoring, ft, nameof(FineTuneVm.NewCanScore)));
+            var cutoff = Row();
+            cutoff.Children.Add(Label("Blocks at or below "));
+            cutoff.Children.Add(Bind(new TextBox { MinWidth = 40 }, TextBox.TextProperty, ft, nameof(FineTuneVm.NewBlockCutoff), BindingMode.TwoWay));
+            add.Children.Add(Shown(cutoff, ft, nameof(FineTuneVm.NewIsScale)));
+            var blockOn = Row();
+            blockOn.Children.Add(Radio("Blocks on Yes", "block", ft, nameof(FineTuneVm.NewBlockOnYes)));
+            blockOn.Children.Add(Radio("Blocks on No", "block", ft, nameof(FineTuneVm.NewBlockOnNo)));
+            add.Children.Add(Shown(blockOn, ft, nameof(FineTuneVm.NewIsYesNo)));
+            add.Children.Add(Check("Save to my library", ft, nameof(FineTuneVm.NewSaveToLibrary)));
+            add.Children.Add(Btn("Add item", () => Service.AddNewItem()));
+            form.Child = add;
+            page.Children.Add(form);
+
+            var settings = Card();
+            var set = new StackPanel();
+            set.Children.Add(Label("Enforcement", Gold));
+            set.Children.Add(Bind(Check("Block my entries until I'm cleared", ft, nameof(FineTuneVm.EnforceEnabled)), IsEnabledProperty, ft, gate));
+            set.Children.Add(Text(ft, nameof(FineTuneVm.EnforceHint), 11, Muted));
+            var source = Row();
+            source.Children.Add(Radio("Hansei", "source", ft, nameof(FineTuneVm.SourceHansei)));
+            source.Children.Add(Radio("Fudoshin", "source", ft, nameof(FineTuneVm.SourceFudoshin)));
+            set.Children.Add(Bind(source, IsEnabledProperty, ft, gate));
+            var scope = Row();
+            scope.Children.Add(Radio("Per day", "scope", ft, nameof(FineTuneVm.PerDayScope)));
+            scope.Children.Add(Radio("Per trading session", "scope", ft, nameof(FineTuneVm.PerSessionScope)));
+            set.Children.Add(Bind(scope, IsEnabledProperty, ft, gate));
+            set.Children.Add(Check("Include sim accounts", ft, nameof(FineTuneVm.IncludeSimAccounts)));
+            set.Children.Add(Check("Copy a trade's tags to the next trade", ft, nameof(FineTuneVm.CopyTagPropagation)));
+            set.Children.Add(Label("Account e-mail"));
+            set.Children.Add(Bind(new TextBox { MinWidth = 220, HorizontalAlignment = HorizontalAlignment.Left },
+                TextBox.TextProperty, ft, nameof(FineTuneVm.AccountEmail), BindingMode.TwoWay));
+            set.Children.Add(Check("Tilt-proof", ft, nameof(FineTuneVm.TiltProofOn)));
+            set.Children.Add(Shown(Text(ft, nameof(FineTuneVm.TiltProofStatus), 11, Gold), ft, nameof(FineTuneVm.HasTiltProofStatus)));
+            settings.Child = set;
+            page.Children.Add(settings);
+
+            page.Children.Add(TagEditor("Trade tags", ft.CustomTags, ft, nameof(FineTuneVm.NewTradeTag), () => Service.AddTradeTag()));
+            page.Children.Add(TagEditor("Positive tags", ft.PositiveTags, ft, nameof(FineTuneVm.NewPositiveTag), () => Service.AddPositiveTag()));
+
+            page.Children.Add(Text(ft, nameof(FineTuneVm.PlainSummary), 12, Cream, new Thickness(0, 8, 0, 0)));
+            var save = Btn("", () => Service.SaveFineTune(), primary: true);
+            Bind(save, ContentProperty, ft, nameof(FineTuneVm.SaveLabel));
+            page.Children.Add(save);
+            return page;
+        }
+
+        private static UIElement EditRow(EditItemVm item)
+        {
+            var row = new DockPanel { Margin = new Thickness(0, 3, 0, 3) };
+            var actions = Row();
+            actions.Children.Add(Btn("Save to library", item.SaveToLibrary));
+            actions.Children.Add(Btn("Remove", item.Remove));
+            DockPanel.SetDock(actions, Dock.Right);
+            row.Children.Add(actions);
+            var info = new StackPanel();
+            info.Children.Add(Bind(new TextBox(), TextBox.TextProperty, item, nameof(EditItemVm.Prompt), BindingMode.TwoWay));
+            var meta = Row();
+            meta.Children.Add(Check("Required", item, nameof(EditItemVm.Required)));
+            meta.Children.Add(Label("   " + item.TypeLabel));
+            meta.Children.Add(Shown(Label("   " + item.Badges, Gold), item, nameof(EditItemVm.HasBadges)));
+            info.Children.Add(meta);
+            row.Children.Add(info);
+            return row;
+        }
+
+        private static UIElement TagEditor(string title, ObservableCollection<string> tags, FineTuneVm ft, string newTag, Action add)
+        {
+            var card = Card();
+            var lines = new StackPanel();
+            lines.Children.Add(Label(title, Gold));
+            lines.Children.Add(Repeat(tags, tag =>
+            {
+                var chip = Row();
+                chip.Children.Add(Label(tag, Cream));
+                chip.Children.Add(Btn("x", () => Service.RemoveTag(tags, tag)));
+                return chip;
+            }, new WrapPanel()));
+            var entry = Row();
+            entry.Children.Add(Bind(new TextBox { MinWidth = 160 }, TextBox.TextProperty, ft, newTag, BindingMode.TwoWay));
+            entry.Children.Add(Btn("Add", add));
+            lines.Children.Add(entry);
+            card.Child = lines;
+            return card;
+        }
+
+        private static CheckBox Check(string text, object source, string path)
+            => Bind(new CheckBox { Content = text, Foreground = Cream, Margin = new Thickness(0, 4, 12, 4) },
+                ToggleButton.IsCheckedProperty, source, path, BindingMode.TwoWay);
 
         // ------------------------------------------------------------------ building blocks
 
