@@ -37,7 +37,10 @@ public static class LicenseProviders
             Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
             "NinjaTrader 8", "ObneTix", "prod", productId);
 
-        var lic = new PlatformLicense(productId, machineId, dataRoot, Http, null, Environment.MachineName, "", "");
+        // OBNETIX_API_BASE points the provider at another platform (such as the local stand-in);
+        // unset means the built-in address.
+        var apiBase = Environment.GetEnvironmentVariable("OBNETIX_API_BASE");
+        var lic = new PlatformLicense(productId, machineId, dataRoot, Http, apiBase, Environment.MachineName, "", "");
         // Revalidation is started before returning, so the state begins refreshing at once.
         lic.BeginRevalidate();
         return lic;

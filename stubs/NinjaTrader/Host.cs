@@ -31,6 +31,16 @@ namespace NinjaTrader.NinjaScript
         protected virtual void OnStateChange() { }
         protected virtual void OnWindowCreated(Window window) { }
         protected virtual void OnWindowDestroyed(Window window) { }
+
+        // What the host calls: a state change, and each window it creates and destroys.
+        public void SetState(State state)
+        {
+            State = state;
+            OnStateChange();
+        }
+
+        public void WindowCreated(Window window) => OnWindowCreated(window);
+        public void WindowDestroyed(Window window) => OnWindowDestroyed(window);
     }
 }
 
