@@ -24,8 +24,9 @@ namespace ObneTix.Trades.Capture
         /// <summary>Account plus execution Id, as CaptureStore deduplicates.</summary>
         private readonly HashSet<string> _seen = new HashSet<string>(StringComparer.Ordinal);
         private readonly HashSet<string> _hooked = new HashSet<string>(StringComparer.Ordinal);
-        /// <summary>Trips whose excursion request is in flight.</summary>
-        private readonly HashSet<string> _requesting = new HashSet<string>(StringComparer.Ordinal);
+        /// <summary>When each trip's excursion was last asked for; a failed one is asked again after RetryAfter.</summary>
+        private readonly Dictionary<string, DateTimeOffset> _asked = new Dictionary<string, DateTimeOffset>(StringComparer.Ordinal);
+        private static readonly TimeSpan RetryAfter = TimeSpan.FromMinutes(15);
         private DispatcherTimer _timer;
 
         public void Start(Dispatcher dispatcher)
@@ -160,15 +161,18 @@ namespace ObneTix.Trades.Capture
         }
 
         /// <summary>Computes a trip's exact excursion in the background and saves it; a failed
-        /// request leaves the trip to be tried again on a later call.</summary>
+        /// request leaves the trip to be tried again on a call after RetryAfter.</summary>
         private void RequestExcursion(RoundTripTrade t)
         {
             string key = t.Account + "|" + t.Instrument + "|" + t.EntryTimeUtc.UtcTicks + "|" + t.ExitTimeUtc.UtcTicks;
             if (!PreciseExcursion.SafeToRequest())
                 return;
             lock (_gate)
-                if (!_requesting.Add(key))
+            {
+                if (_asked.TryGetValue(key, out var at) && DateTimeOffset.UtcNow - at < RetryAfter)
                     return;
+                _asked[key] = DateTimeOffset.UtcNow;
+            }
             Task.Run(async () =>
             {
                 try
@@ -189,10 +193,6 @@ namespace ObneTix.Trades.Capture
                     }
                 }
                 catch { }
-                finally
-                {
-                    lock (_gate) _requesting.Remove(key);
-                }
             });
         }
     }

@@ -65,15 +65,8 @@ namespace ObneTix.Hansei.AddOns
         private void FillJournal()
         {
             var journal = Vm.Journal;
-            var accounts = new[] { JournalVm.AllAccounts }.Concat(JournalTrades(true).Select(t => t.Account).Distinct().OrderBy(a => a)).ToList();
-            if (!accounts.SequenceEqual(journal.AccountOptions))
-            {
-                var selected = journal.SelectedAccount;
-                journal.AccountOptions.Clear();
-                foreach (var a in accounts) journal.AccountOptions.Add(a);
-                journal.SelectedAccount = accounts.Contains(selected) ? selected : JournalVm.AllAccounts;
+            if (FillAccounts(journal.AccountOptions, JournalTrades(true), journal.SelectedAccount, a => journal.SelectedAccount = a))
                 journal.RaiseHasAccounts();
-            }
 
             var byDay = JournalTrades().GroupBy(t => TradeCapture.PropDay(t.ExitTimeUtc)).ToDictionary(g => g.Key, g => g.ToList());
             var entries = _store.LoadEntries();

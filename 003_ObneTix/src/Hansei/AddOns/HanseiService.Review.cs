@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
 using System.Text;
@@ -81,15 +82,8 @@ namespace ObneTix.Hansei.AddOns
                 var review = Vm.Review;
                 _tradesSeen = TradesSeen();
                 var trips = _capture.TradesForDay(_reviewDay).OrderBy(t => t.ExitTimeUtc).ThenBy(t => t.EntryTimeUtc).ToList();
-                var accounts = new[] { JournalVm.AllAccounts }.Concat(trips.Select(t => t.Account).Distinct().OrderBy(a => a)).ToList();
-                if (!accounts.SequenceEqual(review.AccountOptions))
-                {
-                    var selected = review.SelectedAccount;
-                    review.AccountOptions.Clear();
-                    foreach (var a in accounts) review.AccountOptions.Add(a);
-                    review.SelectedAccount = accounts.Contains(selected) ? selected : JournalVm.AllAccounts;
+                if (FillAccounts(review.AccountOptions, trips, review.SelectedAccount, a => review.SelectedAccount = a))
                     review.RaiseHasAccounts();
-                }
                 // Copy-tag propagation: an untagged trade starts with the tags of the trade before it.
                 List<string> previous = null;
                 foreach (var t in trips)
@@ -115,6 +109,18 @@ namespace ObneTix.Hansei.AddOns
                 review.RefreshTradeState();
             }
             finally { _refreshing = false; }
+        }
+
+        /// <summary>Puts "All accounts" and the trips' accounts into a picker when they changed; the pick
+        /// falls back to all accounts when its account is gone. False when nothing changed.</summary>
+        private static bool FillAccounts(ObservableCollection<string> options, IEnumerable<RoundTripTrade> trips, string selected, Action<string> select)
+        {
+            var accounts = new[] { JournalVm.AllAccounts }.Concat(trips.Select(t => t.Account).Distinct().OrderBy(a => a)).ToList();
+            if (accounts.SequenceEqual(options)) return false;
+            options.Clear();
+            foreach (var a in accounts) options.Add(a);
+            select(accounts.Contains(selected) ? selected : JournalVm.AllAccounts);
+            return true;
         }
 
         /// <summary>One trade as a row; an editable row toggles the trader's tags.</summary>

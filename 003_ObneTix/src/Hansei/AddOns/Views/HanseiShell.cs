@@ -69,12 +69,7 @@ namespace ObneTix.Hansei.AddOns.Views
 
         private UIElement TodayTab(TodayVm today)
         {
-            var page = new StackPanel { Margin = new Thickness(10) };
-            var title = Row();
-            title.Children.Add(Text(today, nameof(TodayVm.TemplateName), 16, Cream));
-            title.Children.Add(Text(today, nameof(TodayVm.TradingDay), 12, Muted, new Thickness(10, 4, 0, 0)));
-            page.Children.Add(title);
-            page.Children.Add(Repeat(today.Items, ItemEditor));
+            var page = ChecklistPage(today, today.Items);
 
             var readiness = Row();
             readiness.Children.Add(Label("Readiness "));
@@ -143,17 +138,23 @@ namespace ObneTix.Hansei.AddOns.Views
             return box;
         }
 
+        /// <summary>A page that opens with a checklist's name, its trading day and its items.</summary>
+        private static StackPanel ChecklistPage(object vm, ObservableCollection<ItemVm> items)
+        {
+            var page = new StackPanel { Margin = new Thickness(10) };
+            var title = Row();
+            title.Children.Add(Text(vm, nameof(TodayVm.TemplateName), 16, Cream));
+            title.Children.Add(Text(vm, nameof(TodayVm.TradingDay), 12, Muted, new Thickness(10, 4, 0, 0)));
+            page.Children.Add(title);
+            page.Children.Add(Repeat(items, ItemEditor));
+            return page;
+        }
 
         // ------------------------------------------------------------------ Review
 
         private UIElement ReviewTab(ReviewVm review)
         {
-            var page = new StackPanel { Margin = new Thickness(10) };
-            var title = Row();
-            title.Children.Add(Text(review, nameof(ReviewVm.TemplateName), 16, Cream));
-            title.Children.Add(Text(review, nameof(ReviewVm.TradingDay), 12, Muted, new Thickness(10, 4, 0, 0)));
-            page.Children.Add(title);
-            page.Children.Add(Repeat(review.Items, ItemEditor));
+            var page = ChecklistPage(review, review.Items);
             page.Children.Add(Label("Notes"));
             page.Children.Add(Bind(new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 60 },
                 TextBox.TextProperty, review, nameof(ReviewVm.Notes), BindingMode.TwoWay));
