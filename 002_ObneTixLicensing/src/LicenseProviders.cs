@@ -38,8 +38,9 @@ public static class LicenseProviders
             "NinjaTrader 8", "ObneTix", "prod", productId);
 
         // OBNETIX_API_BASE points the provider at another platform (such as the local stand-in);
-        // unset means the built-in address.
+        // unset or empty means the built-in address.
         var apiBase = Environment.GetEnvironmentVariable("OBNETIX_API_BASE");
+        if (string.IsNullOrEmpty(apiBase)) apiBase = null;
         var lic = new PlatformLicense(productId, machineId, dataRoot, Http, apiBase, Environment.MachineName, "", "");
         // Revalidation is started before returning, so the state begins refreshing at once.
         lic.BeginRevalidate();

@@ -18,8 +18,8 @@ namespace ObneTix.Tests
         private static string Key(int day) => Month.AddDays(day - 1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         private static DateTimeOffset At(int day, int minute) => new DateTimeOffset(Month.AddDays(day - 1).AddHours(15).AddMinutes(minute), TimeSpan.Zero);
 
-        /// <summary>Last month on Sim102: the 10th +$100 and -$50 with both entries, the 11th -$150,
-        /// the 12th an uncleared checklist and no trades.</summary>
+        /// <summary>Last month on Sim102: the 10th +$100 (tagged "Patient") and -$50 with both entries,
+        /// the 11th -$150, the 12th an uncleared checklist and no trades.</summary>
         private static HanseiService MonthOfTrading()
         {
             TestHost.Reset();
@@ -30,9 +30,11 @@ namespace ObneTix.Tests
             foreach (var (day, minute, buy, price) in fills)
                 TestHost.Fill(TestHost.Sim102, "j" + day + "-" + minute, es, At(day, minute), buy, 1, price);
             var store = new LocalStore();
+            store.SavePositiveTags(new[] { "Patient" }.ToList());
             store.UpsertEntry(new JournalEntry { Id = "pre-10", TradingDay = Key(10), Phase = JournalPhase.PreMarket, ReadinessScore = 90, Cleared = true,
                 Answers = { new ItemAnswer { ItemId = "pre-revenge", Bool = false }, new ItemAnswer { ItemId = "pre-rested", Number = 4 } } });
             store.UpsertEntry(new JournalEntry { Id = "post-10", TradingDay = Key(10), Phase = JournalPhase.PostMarket, Notes = "Good patience",
+                TradeTags = { ["Sim102|ES JRN|" + At(10, 0).UtcTicks + "|" + At(10, 5).UtcTicks] = new[] { "Patient" }.ToList() },
                 Answers = { new ItemAnswer { ItemId = "post-plan", Bool = true } } });
             store.UpsertEntry(new JournalEntry { Id = "pre-12", TradingDay = Key(12), Phase = JournalPhase.PreMarket, ReadinessScore = 40 });
             TestHost.Write(Path.Combine(TestHost.Nt8, "RiskGuardian", "events.json"), "{\"Events\":[" +
@@ -77,6 +79,7 @@ namespace ObneTix.Tests
             var s = MonthOfTrading();
             Assert.True(Cell(s, 13).BreakDot);
             Assert.False(Cell(s, 14).BreakDot);
+            Assert.True(Cell(s, 13).Clickable);
 
             s.SelectDay(Key(13));
             Assert.StartsWith("Locked out", s.Vm.Journal.NoTradeReason);
@@ -99,6 +102,7 @@ namespace ObneTix.Tests
             Assert.Equal("Good patience", j.OwnReview);
             Assert.Equal(new[] { "$100.00", "-$50.00" }, j.SelectedTrades.Select(r => r.PnlText));
             Assert.All(j.SelectedTrades, r => Assert.False(r.Editable));
+            Assert.Equal(new[] { true, false }, j.SelectedTrades.Select(r => r.Tags.Single(t => t.Name == "Patient").On));
             j.TradeSort = "Biggest loss first";
             Assert.Equal(new[] { "-$50.00", "$100.00" }, j.SelectedTrades.Select(r => r.PnlText));
 

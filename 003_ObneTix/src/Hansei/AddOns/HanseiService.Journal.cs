@@ -91,7 +91,7 @@ namespace ObneTix.Hansei.AddOns
                     TradingDay = key,
                     DayNumber = d.Day.ToString(CultureInfo.InvariantCulture),
                     InMonth = d.Month == _month.Month,
-                    Clickable = traded || pre || post,
+                    Clickable = traded || pre || post || locked.Contains(key),
                     Up = journal.CalPnl && traded && pnl > 0,
                     Down = journal.CalPnl && traded && pnl < 0,
                     ShowPnl = journal.CalPnl && traded,
@@ -199,7 +199,7 @@ namespace ObneTix.Hansei.AddOns
                        : journal.TradeSort == "Biggest win first" ? trips.OrderByDescending(t => t.Pnl)
                        : trips.OrderBy(t => t.EntryTimeUtc);
             foreach (var t in sorted.Take(DayRowsShown))
-                journal.SelectedTrades.Add(Row(t, episodes, false));
+                journal.SelectedTrades.Add(Row(t, episodes, false, post?.TradeTags));
             journal.TradesHeader = trips.Count + " trades";
             journal.HasTrades = trips.Count > 0;
             journal.TradesEmpty = trips.Count > 0 ? "" : "No trades on this day.";

@@ -99,7 +99,7 @@ namespace ObneTix.Hansei.AddOns
                                  .Reverse().ToList();
                 review.Trades.Clear();
                 foreach (var t in shown)
-                    review.Trades.Add(Row(t, episodes, true));
+                    review.Trades.Add(Row(t, episodes, true, _tradeTags));
                 decimal total = shown.Sum(t => t.Pnl);
                 review.PnlText = shown.Count > 0 ? Money(total) : "";
                 review.PnlPositive = total >= 0;
@@ -123,11 +123,12 @@ namespace ObneTix.Hansei.AddOns
             return true;
         }
 
-        /// <summary>One trade as a row; an editable row toggles the trader's tags.</summary>
-        private TradeRowVm Row(RoundTripTrade t, IReadOnlyList<PositionEpisode> episodes, bool editable)
+        /// <summary>One trade as a row, its tags ticked as the day's tags say; an editable row toggles the trader's tags.</summary>
+        private TradeRowVm Row(RoundTripTrade t, IReadOnlyList<PositionEpisode> episodes, bool editable, Dictionary<string, List<string>> dayTags)
         {
             var key = TradeKey(t);
-            _tradeTags.TryGetValue(key, out var on);
+            List<string> on = null;
+            dayTags?.TryGetValue(key, out on);
             var row = new TradeRowVm
             {
                 TradeKey = key,

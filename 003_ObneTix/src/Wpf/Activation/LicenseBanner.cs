@@ -86,10 +86,17 @@ namespace ObneTix.Wpf.Activation
                 case LicenseStatus.Active:
                     var until = state!.ExpiresAt is { } t ? $" until {t.ToLocalTime():MMM d, yyyy}" : "";
                     _text.Inlines.Add(new Run($"{_productName} - licensed{until}."));
+                    if (state.AgreementGraceUntil is { } grace)
+                    {
+                        _text.Inlines.Add(new Run($" Accept the updated license agreement by {grace.ToLocalTime():MMM d, yyyy}. "));
+                        AddAcceptLink(state);
+                    }
                     break;
                 case LicenseStatus.Expired:
                     _text.Foreground = Gold;
-                    _text.Inlines.Add(new Run($"Your {_productName} license has expired. Renew to restore it."));
+                    _text.Inlines.Add(new Run($"Your {_productName} license has expired. "));
+                    AddLink("Renew", LicenseExpiredNotice.RenewUrl);
+                    _text.Inlines.Add(new Run(" to restore it."));
                     break;
                 case LicenseStatus.ValidationRequired:
                     _text.Foreground = Gold;
@@ -98,13 +105,7 @@ namespace ObneTix.Wpf.Activation
                 case LicenseStatus.AcceptanceRequired:
                     _text.Foreground = Gold;
                     _text.Inlines.Add(new Run("Accept the updated license agreement to keep using " + _productName + ". "));
-                    if (!string.IsNullOrEmpty(state!.AcceptUrl))
-                    {
-                        var link = new Hyperlink(new Run("Review and accept")) { Foreground = Gold };
-                        var url = state.AcceptUrl!;
-                        link.Click += (_, _) => { try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { } };
-                        _text.Inlines.Add(link);
-                    }
+                    AddAcceptLink(state!);
                     break;
                 default:
                     unlicensed = true;
@@ -116,6 +117,19 @@ namespace ObneTix.Wpf.Activation
             var error = state?.ActivationError;
             _error.Text = error ?? "";
             _error.Visibility = string.IsNullOrEmpty(error) ? Visibility.Collapsed : Visibility.Visible;
+        }
+
+        /// <summary>The "Review and accept" link to the updated agreement, when the state names one.</summary>
+        private void AddAcceptLink(LicenseState state)
+        {
+            if (!string.IsNullOrEmpty(state.AcceptUrl)) AddLink("Review and accept", state.AcceptUrl!);
+        }
+
+        private void AddLink(string text, string url)
+        {
+            var link = new Hyperlink(new Run(text)) { Foreground = Gold };
+            link.Click += (_, _) => { try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { } };
+            _text.Inlines.Add(link);
         }
     }
 }

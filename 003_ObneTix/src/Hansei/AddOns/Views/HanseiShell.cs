@@ -67,7 +67,7 @@ namespace ObneTix.Hansei.AddOns.Views
 
         private UIElement TodayTab(TodayVm today)
         {
-            var page = ChecklistPage(today, today.Items);
+            var page = ChecklistPage(today, today.Items, nameof(TodayVm.CanSubmit));
 
             var readiness = Row();
             readiness.Children.Add(Label("Readiness "));
@@ -136,15 +136,18 @@ namespace ObneTix.Hansei.AddOns.Views
             return box;
         }
 
-        /// <summary>A page that opens with a checklist's name, its trading day and its items.</summary>
-        private static StackPanel ChecklistPage(object vm, ObservableCollection<ItemVm> items)
+        /// <summary>A page that opens with a checklist's name, its trading day and its items; given
+        /// a flag, the items take answers only while the page's flag is true.</summary>
+        private static StackPanel ChecklistPage(object vm, ObservableCollection<ItemVm> items, string editableFlag = null)
         {
             var page = new StackPanel { Margin = new Thickness(10) };
             var title = Row();
             title.Children.Add(Text(vm, nameof(TodayVm.TemplateName), 16, Cream));
             title.Children.Add(Text(vm, nameof(TodayVm.TradingDay), 12, Muted, new Thickness(10, 4, 0, 0)));
             page.Children.Add(title);
-            page.Children.Add(Repeat(items, ItemEditor));
+            var editors = Repeat(items, ItemEditor);
+            if (editableFlag != null) Bind(editors, IsEnabledProperty, vm, editableFlag);
+            page.Children.Add(editors);
             return page;
         }
 
