@@ -25,6 +25,7 @@ namespace ObneTix.Trades.Capture
         private sealed class TrackedOrder
         {
             public bool IsStop;
+            public bool IsBuy;
             public DateTimeOffset First;
             public DateTimeOffset Last;
             public string Account = "";
@@ -103,8 +104,9 @@ namespace ObneTix.Trades.Capture
                         };
                         _orders[key] = rec;
                     }
-                    // Overwritten on every update, so a type change relabels the whole history.
+                    // Overwritten on every update, so a type or action change relabels the whole history.
                     rec.IsStop = isStop;
+                    rec.IsBuy = o.OrderAction == OrderAction.Buy || o.OrderAction == OrderAction.BuyToCover;
                     rec.Last = now;
                     int n = rec.Prices.Count;
                     // Only price changes beyond 1e-9 are appended, so repeated status updates at
@@ -144,7 +146,10 @@ namespace ObneTix.Trades.Capture
                 List<TrackedOrder> cand;
                 lock (_gate)
                     cand = _orders.Values
-                        .Where(o => o.IsStop && o.Instrument == e.Instrument && o.Account == e.Account
+                        // Only a stop on the closing side protects: a sell stop for a long, a buy
+                        // stop for a short; a stop on the entry side is an entry order.
+                        .Where(o => o.IsStop && o.IsBuy == (e.Direction == Direction.Short)
+                                    && o.Instrument == e.Instrument && o.Account == e.Account
                                     && o.Last >= from && o.First <= toT)
                         .ToList();
                 e.HadStop = cand.Count > 0;
@@ -152,7 +157,9 @@ namespace ObneTix.Trades.Capture
                 bool loosened = false;
                 foreach (var o in cand)
                 {
-                    var pts = o.Prices.Where(p => p.T >= from && p.T <= toT).ToList();
+                    List<PricePoint> pts;
+                    lock (_gate)
+                        pts = o.Prices.Where(p => p.T >= from && p.T <= toT).ToList();
                     // Each step is compared with the previous point, so a move down then back up
                     // still counts as loosened.
                     for (int i = 1; i < pts.Count; i++)

@@ -47,7 +47,7 @@ namespace ObneTix.Tests
         }
 
         [Fact]
-        public void AStopMovedDownOnALongIsLoosenedAndOneOnlyTightenedIsNot()
+        public void AStopMovedDownOnALongIsLoosenedButOneOnlyTightenedOrABuyStopEntryIsNot()
         {
             TestHost.Reset();
             var reg = TestHost.StartRegister();
@@ -64,11 +64,23 @@ namespace ObneTix.Tests
                 TestHost.Fill(sim, name + " out", i, DateTimeOffset.UtcNow, false, 1, 101);
             }
 
+            // A buy stop that opened the long is its entry, not its protection, though it moved down.
+            var entry = TestHost.Instrument("STOP ENTRY", 1);
+            var buyStop = TestHost.AddOrder(sim, "STOP ENTRY in", entry, OrderState.Accepted, DateTime.Now, OrderType.StopMarket, OrderAction.Buy);
+            buyStop.StopPrice = 101;
+            sim.RaiseOrderUpdate(buyStop);
+            buyStop.StopPrice = 100;
+            sim.RaiseOrderUpdate(buyStop);
+            TestHost.Fill(sim, "STOP ENTRY in", entry, DateTimeOffset.UtcNow, true, 1, 100);
+            TestHost.Fill(sim, "STOP ENTRY out", entry, DateTimeOffset.UtcNow, false, 1, 101);
+
             var episodes = reg.Episodes();
             var down = episodes.Single(e => e.Instrument == "STOP DOWN");
             var up = episodes.Single(e => e.Instrument == "STOP UP");
             Assert.Equal((true, true, true), (down.StopInfoKnown, down.HadStop, down.StopLoosened));
             Assert.Equal((true, true, false), (up.StopInfoKnown, up.HadStop, up.StopLoosened));
+            var byEntry = episodes.Single(e => e.Instrument == "STOP ENTRY");
+            Assert.Equal((true, false, false), (byEntry.StopInfoKnown, byEntry.HadStop, byEntry.StopLoosened));
         }
 
         [Fact]
