@@ -45,6 +45,23 @@ namespace ObneTix.Tests
         }
 
         [Fact]
+        public void EntriesAndTemplatesThatCannotBeReadAreNotOverwritten()
+        {
+            TestHost.Reset();
+            // Files cut short, as by an interrupted save.
+            var entries = Path.Combine(LocalStore.Dir, "entries.json");
+            var templates = Path.Combine(LocalStore.Dir, "templates.json");
+            TestHost.Write(entries, "[{\"Id\":\"pre-1\",\"TradingDay\":\"2026-12-01\"");
+            TestHost.Write(templates, "[{\"Id\":\"my-pre\"");
+            var s = TestHost.Hansei();
+            Answer(s);
+            s.SubmitToday();
+
+            Assert.Equal("[{\"Id\":\"pre-1\",\"TradingDay\":\"2026-12-01\"", File.ReadAllText(entries));
+            Assert.Equal("[{\"Id\":\"my-pre\"", File.ReadAllText(templates));
+        }
+
+        [Fact]
         public void ARequiredItemLeftEmptyKeepsTheDayUnsubmitted()
         {
             TestHost.Reset();

@@ -80,9 +80,12 @@ namespace ObneTix.Hansei.AddOns
             // templates.
             if (templates == null || templates.Count == 0)
             {
+                bool unreadable = templates == null && File.Exists(P("templates.json"));
                 templates = new List<ChecklistTemplate> { ExampleLibrary.StarterPre(), ExampleLibrary.StarterPost() };
-                // The starters are saved at once, so the files keep the same ids on the next load.
-                SaveTemplates(templates);
+                // The starters are saved at once, so the files keep the same ids on the next load;
+                // a templates.json that exists but cannot be read is left for a later load.
+                if (!unreadable)
+                    SaveTemplates(templates);
             }
             return templates;
         }
@@ -93,7 +96,12 @@ namespace ObneTix.Hansei.AddOns
         /// <summary>Replaces any entry with the same id, stamping its update time.</summary>
         public void UpsertEntry(JournalEntry e)
         {
-            var entries = LoadEntries();
+            var entries = Read<List<JournalEntry>>("entries.json");
+            // An entries.json that exists but cannot be read is not rewritten with this entry
+            // alone; as with a failed write, the entry is then not on disk.
+            if (entries == null && File.Exists(P("entries.json")))
+                return;
+            entries = entries ?? new List<JournalEntry>();
             // Remove-then-add keeps ids unique and moves the updated entry to the end of the list.
             entries.RemoveAll(x => x.Id == e.Id);
             // Stamped here, so callers do not need to set UpdatedAt.

@@ -74,8 +74,9 @@ namespace ObneTix.Hansei.AddOns
                 if (!IsEntry(account, order)) return;
 
                 _acted.Add(order.OrderId);
-                // The id is recorded before the cancel, so a cancel that fails is not tried again.
-                try { account.Cancel(new[] { order }); } catch { }
+                // The id is recorded before the cancel; a cancel that fails forgets it, says
+                // nothing, and is tried again on the order's next update.
+                try { account.Cancel(new[] { order }); } catch { _acted.Remove(order.OrderId); return; }
                 _emit("Blocked", string.Format("Pre-market gate: {0} {1} cancelled - trading not cleared today.",
                     order.OrderAction, order.Instrument?.FullName));
             }
