@@ -10,7 +10,7 @@ namespace NinjaTrader.Cbi
 {
     public enum Provider { Simulation, Broker }
     public enum ConnectionStatus { Connected, Disconnected }
-    public enum OrderState { Initialized, Submitted, Accepted, PartFilled, Filled, Cancelled }
+    public enum OrderState { Initialized, Submitted, Accepted, Working, PartFilled, Filled, Cancelled }
     public enum OrderType { Market, Limit, StopMarket, StopLimit }
     public enum OrderAction { Buy, BuyToCover, Sell, SellShort }
     public enum MarketPosition { Flat, Long, Short }

@@ -104,9 +104,9 @@ namespace ObneTix.Tests
             var es = TestHost.Instrument("ES GATE", 50);
             var nq = TestHost.Instrument("NQ GATE", 20);
             acct.Positions.Add(new Position { Instrument = nq, MarketPosition = MarketPosition.Long, Quantity = 1 });
-            Order Place(string id, Instrument i, OrderAction action)
+            Order Place(string id, Instrument i, OrderAction action, OrderState state = OrderState.Submitted)
             {
-                var o = TestHost.AddOrder(acct, id, i, OrderState.Submitted, DateTime.Now, OrderType.Limit, action);
+                var o = TestHost.AddOrder(acct, id, i, state, DateTime.Now, OrderType.Limit, action);
                 acct.RaiseOrderUpdate(o);
                 return o;
             }
@@ -115,6 +115,7 @@ namespace ObneTix.Tests
             Assert.Equal("Blocked", s.Vm.Today.StatusTitle);
             Assert.Equal(OrderState.Submitted, Place("exit", nq, OrderAction.Sell).OrderState);
             Assert.Equal(OrderState.Cancelled, Place("add", nq, OrderAction.Buy).OrderState);
+            Assert.Equal(OrderState.Cancelled, Place("resting", es, OrderAction.Buy, OrderState.Working).OrderState);
 
             Answer(s);
             Assert.True(s.SubmitToday());

@@ -65,7 +65,8 @@ namespace ObneTix.Hansei.AddOns
                 var state = e.OrderState;
                 // Only orders that are not yet working or are just working are cancelled; fills
                 // and terminal states pass.
-                if (state != OrderState.Initialized && state != OrderState.Accepted && state != OrderState.Submitted) return;
+                if (state != OrderState.Initialized && state != OrderState.Accepted && state != OrderState.Submitted
+                    && state != OrderState.Working) return;
                 // One order raises several updates; recording its id means Cancel and the message
                 // happen once per order.
                 if (_acted.Contains(order.OrderId)) return;

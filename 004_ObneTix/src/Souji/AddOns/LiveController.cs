@@ -166,11 +166,12 @@ namespace ObneTix.Souji.AddOns
         {
             try
             {
-                // Submitted, Accepted and PartFilled are the states counted as working; other
-                // states are neither shown nor cancelled.
+                // Submitted, Accepted, Working and PartFilled are the states counted as working;
+                // other states are neither shown nor cancelled.
                 return a.Orders.Where(o =>
                     o.OrderState == OrderState.Submitted ||
                     o.OrderState == OrderState.Accepted ||
+                    o.OrderState == OrderState.Working ||
                     o.OrderState == OrderState.PartFilled).ToList();
             }
             catch { return new List<Order>(); }
