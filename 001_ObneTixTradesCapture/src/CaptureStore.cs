@@ -27,7 +27,7 @@ namespace ObneTix.Trades.Capture
         /// <summary>
         /// All file names resolve inside the shared folder.
         /// </summary>
-        private string P(string name) => Path.Combine(Dir, name);
+        private string FilePath(string name) => Path.Combine(Dir, name);
 
         public CaptureStore()
         {
@@ -39,7 +39,7 @@ namespace ObneTix.Trades.Capture
         {
             try
             {
-                string path = P("captures.json");
+                string path = FilePath("captures.json");
                 // Legacy sources are read only while the shared file is absent; once LoadLegacy
                 // saves, later loads take this path.
                 if (!File.Exists(path))
@@ -58,7 +58,7 @@ namespace ObneTix.Trades.Capture
                 Directory.CreateDirectory(Dir);
                 // Not atomic: a crash mid-write can leave a truncated file, which Load then reads
                 // as an empty snapshot.
-                File.WriteAllText(P("captures.json"), JsonSerializer.Serialize(snap, Opt));
+                File.WriteAllText(FilePath("captures.json"), JsonSerializer.Serialize(snap, Opt));
             }
             catch { }
         }

@@ -18,7 +18,7 @@ namespace ObneTix.Trades.Capture
     {
         private sealed class PricePoint
         {
-            public DateTimeOffset T;
+            public DateTimeOffset Time;
             public double Price;
         }
 
@@ -112,7 +112,7 @@ namespace ObneTix.Trades.Capture
                     // Only price changes beyond 1e-9 are appended, so repeated status updates at
                     // the same price add nothing.
                     if (n == 0 || Math.Abs(rec.Prices[n - 1].Price - px) > 1e-9)
-                        rec.Prices.Add(new PricePoint { T = now, Price = px });
+                        rec.Prices.Add(new PricePoint { Time = now, Price = px });
                     // Caps memory: above 8000 orders, 2000 are dropped in dictionary enumeration
                     // order, which is not guaranteed oldest-first.
                     if (_orders.Count > 8000)
@@ -142,7 +142,7 @@ namespace ObneTix.Trades.Capture
                 // A 3 second margin on each side absorbs the gap between order-update times and
                 // fill times.
                 var from = e.EntryTimeUtc.AddSeconds(-3);
-                var toT = e.ExitTimeUtc.AddSeconds(3);
+                var to = e.ExitTimeUtc.AddSeconds(3);
                 List<TrackedOrder> cand;
                 lock (_gate)
                     cand = _orders.Values
@@ -150,7 +150,7 @@ namespace ObneTix.Trades.Capture
                         // stop for a short; a stop on the entry side is an entry order.
                         .Where(o => o.IsStop && o.IsBuy == (e.Direction == Direction.Short)
                                     && o.Instrument == e.Instrument && o.Account == e.Account
-                                    && o.Last >= from && o.First <= toT)
+                                    && o.Last >= from && o.First <= to)
                         .ToList();
                 e.HadStop = cand.Count > 0;
                 // A long's stop moving down, or a short's moving up, moved away from price.
@@ -159,7 +159,7 @@ namespace ObneTix.Trades.Capture
                 {
                     List<PricePoint> pts;
                     lock (_gate)
-                        pts = o.Prices.Where(p => p.T >= from && p.T <= toT).ToList();
+                        pts = o.Prices.Where(p => p.Time >= from && p.Time <= to).ToList();
                     // Each step is compared with the previous point, so a move down then back up
                     // still counts as loosened.
                     for (int i = 1; i < pts.Count; i++)

@@ -59,14 +59,14 @@ namespace ObneTix.Trades.Capture
         public static bool SafeToRequest() {
             try {
                 // Any exception while NinjaTrader is still starting counts as not ready.
-                return Account.All != null && Account.All.Any<Account>();
+                return Account.All != null && Account.All.Any();
             }
             catch {
                 return false;
             }
         }
 
-        public static async Task<Result> ComputeAsync(string instrumentName, System.DateTimeOffset entryUtc, System.DateTimeOffset exitUtc, decimal entryPrice, decimal exitPrice, Direction direction, int qty)
+        public static async Task<Result> ComputeAsync(string instrumentName, DateTimeOffset entryUtc, DateTimeOffset exitUtc, decimal entryPrice, decimal exitPrice, Direction direction, int qty)
         {
             Instrument instrument;
             try {
@@ -82,10 +82,10 @@ namespace ObneTix.Trades.Capture
             if (pv <= decimal.Zero) {
                 return Result.Fail("instrument '" + instrumentName + "' has no point value");
             }
-            System.TimeZoneInfo nT = NtTimeZone();
+            TimeZoneInfo ntZone = NtTimeZone();
             // BarsRequest takes times in NinjaTrader's configured zone, not UTC.
-            DateTime start = TimeZoneInfo.ConvertTime(entryUtc, nT).DateTime;
-            DateTime end = TimeZoneInfo.ConvertTime(exitUtc, nT).DateTime;
+            DateTime start = TimeZoneInfo.ConvertTime(entryUtc, ntZone).DateTime;
+            DateTime end = TimeZoneInfo.ConvertTime(exitUtc, ntZone).DateTime;
             if (end < start) {
                 return Result.Fail("exit before entry");
             }
@@ -95,14 +95,14 @@ namespace ObneTix.Trades.Capture
             string source = "";
             Excursion x = Excursion.Fail("");
             if (!longTrip) {
-                x = await RequestExcursionAsync(instrument, start, end, BarsPeriodType.Tick, 1, entryPrice, exitPrice, isLong).ConfigureAwait(continueOnCapturedContext: false);
+                x = await RequestExcursionAsync(instrument, start, end, BarsPeriodType.Tick, 1, entryPrice, exitPrice, isLong).ConfigureAwait(false);
                 if (x.Ok) {
                     source = $"tick {x.Used}/{x.Seen}";
                 }
             }
             // Also runs when the tick request failed or timed out.
             if (!x.Ok) {
-                x = await RequestExcursionAsync(instrument, start, end, BarsPeriodType.Minute, 1, entryPrice, exitPrice, isLong).ConfigureAwait(continueOnCapturedContext: false);
+                x = await RequestExcursionAsync(instrument, start, end, BarsPeriodType.Minute, 1, entryPrice, exitPrice, isLong).ConfigureAwait(false);
                 if (x.Ok) {
                     source = $"minute {x.Used}/{x.Seen}";
                 }
@@ -114,8 +114,8 @@ namespace ObneTix.Trades.Capture
             int q = Math.Max(1, qty);
             return new Result {
                 Ok = true,
-                MfeUsd = Math.Max(decimal.Zero, x.Fav) * (decimal)q * pv,
-                MaeUsd = -(Math.Max(decimal.Zero, x.Adv) * (decimal)q * pv),
+                MfeUsd = Math.Max(decimal.Zero, x.Fav) * q * pv,
+                MaeUsd = -(Math.Max(decimal.Zero, x.Adv) * q * pv),
                 Source = source
             };
         }
@@ -136,7 +136,7 @@ namespace ObneTix.Trades.Capture
             request.Request(delegate(BarsRequest req, ErrorCode errorCode, string errorMessage) {
                 try {
                     if (errorCode != ErrorCode.NoError) {
-                        tcs.TrySetResult(Excursion.Fail("BarsRequest " + errorCode.ToString() + ((!string.IsNullOrEmpty(errorMessage)) ? (": " + errorMessage) : "")));
+                        tcs.TrySetResult(Excursion.Fail("BarsRequest " + errorCode + (!string.IsNullOrEmpty(errorMessage) ? ": " + errorMessage : "")));
                     }
                     else if (req?.Bars == null || req.Bars.Count == 0) {
                         tcs.TrySetResult(Excursion.Fail($"no {periodType} bars ({start:MM-dd HH:mm}-{end:HH:mm})"));
@@ -147,13 +147,13 @@ namespace ObneTix.Trades.Capture
                         // still belongs to the trip; 1-minute bars allow up to end plus 1 minute.
                         TimeSpan barSpan = isTick ? TimeSpan.Zero : PeriodSpan(periodType, periodValue);
                         DateTime lastOpen = end + barSpan;
-                        decimal hi = decimal.MinValue;
+                        decimal maxFav = decimal.MinValue;
                         // Starting at MinValue lets the first used bar set both maxima, including
                         // negative ones.
-                        decimal lo = decimal.MinValue;
-                        int period = req.Bars.Count;
-                        int use = 0;
-                        for (int i = 0; i < period; i++) {
+                        decimal maxAdv = decimal.MinValue;
+                        int count = req.Bars.Count;
+                        int used = 0;
+                        for (int i = 0; i < count; i++) {
                             DateTime t = req.Bars.GetTime(i);
                             if (t > lastOpen) {
                                 break;
@@ -161,38 +161,38 @@ namespace ObneTix.Trades.Capture
                             // A minute bar stamped exactly at start closed at entry and holds only
                             // pre-entry prices; a tick at start is the entry itself.
                             if (isTick ? (t >= start) : (t > start)) {
-                                use++;
+                                used++;
                                 decimal high = (decimal)req.Bars.GetHigh(i);
                                 decimal low = (decimal)req.Bars.GetLow(i);
-                                decimal fav = (isLong ? (high - entry) : (entry - low));
-                                decimal adv = (isLong ? (entry - low) : (high - entry));
-                                if (fav > hi) {
-                                    hi = fav;
+                                decimal fav = isLong ? high - entry : entry - low;
+                                decimal adv = isLong ? entry - low : high - entry;
+                                if (fav > maxFav) {
+                                    maxFav = fav;
                                 }
-                                if (adv > lo) {
-                                    lo = adv;
+                                if (adv > maxAdv) {
+                                    maxAdv = adv;
                                 }
                             }
                         }
-                        if (use == 0) {
-                            tcs.TrySetResult(Excursion.Fail($"no {periodType} bars inside {start:MM-dd HH:mm:ss}-{end:HH:mm:ss} ({period} returned)"));
+                        if (used == 0) {
+                            tcs.TrySetResult(Excursion.Fail($"no {periodType} bars inside {start:MM-dd HH:mm:ss}-{end:HH:mm:ss} ({count} returned)"));
                         }
                         else {
                             // The exit fill counts as a seen price: a long from 100 exited at 103
                             // gives at least 3 favourable and -3 adverse.
-                            decimal exitFav = (isLong ? (exit - entry) : (entry - exit));
-                            if (exitFav > hi) {
-                                hi = exitFav;
+                            decimal exitFav = isLong ? exit - entry : entry - exit;
+                            if (exitFav > maxFav) {
+                                maxFav = exitFav;
                             }
-                            if (-exitFav > lo) {
-                                lo = -exitFav;
+                            if (-exitFav > maxAdv) {
+                                maxAdv = -exitFav;
                             }
                             tcs.TrySetResult(new Excursion {
                                 Ok = true,
-                                Fav = hi,
-                                Adv = lo,
-                                Seen = period,
-                                Used = use
+                                Fav = maxFav,
+                                Adv = maxAdv,
+                                Seen = count,
+                                Used = used
                             });
                         }
                     }
@@ -212,7 +212,7 @@ namespace ObneTix.Trades.Capture
             });
             // After a 12 second timeout the request is disposed; a late callback's result is
             // ignored.
-            if (await Task.WhenAny(tcs.Task, Task.Delay(PerRequestTimeoutMs)).ConfigureAwait(continueOnCapturedContext: false) != tcs.Task) {
+            if (await Task.WhenAny(tcs.Task, Task.Delay(PerRequestTimeoutMs)).ConfigureAwait(false) != tcs.Task) {
                 try {
                     request.Dispose();
                 }
@@ -220,7 +220,7 @@ namespace ObneTix.Trades.Capture
                 }
                 return Excursion.Fail($"BarsRequest timed out ({periodType})");
             }
-            return await tcs.Task.ConfigureAwait(continueOnCapturedContext: false);
+            return await tcs.Task.ConfigureAwait(false);
         }
 
         private static TimeSpan PeriodSpan(BarsPeriodType type, int value)
@@ -239,7 +239,7 @@ namespace ObneTix.Trades.Capture
             }
         }
 
-        public static System.TimeZoneInfo NtTimeZone()
+        public static TimeZoneInfo NtTimeZone()
         {
             try {
                 // Falls back to the machine's local zone when the options are unavailable.

@@ -51,7 +51,7 @@ namespace ObneTix.Hansei.AddOns
             Directory.CreateDirectory(Dir);
         }
 
-        private string P(string name) => Path.Combine(Dir, name);
+        private string FilePath(string name) => Path.Combine(Dir, name);
 
         /// <summary>
         /// Normalize runs on every load, defaults included, so scope and source are always
@@ -80,7 +80,7 @@ namespace ObneTix.Hansei.AddOns
             // templates.
             if (templates == null || templates.Count == 0)
             {
-                bool unreadable = templates == null && File.Exists(P("templates.json"));
+                bool unreadable = templates == null && File.Exists(FilePath("templates.json"));
                 templates = new List<ChecklistTemplate> { ExampleLibrary.StarterPre(), ExampleLibrary.StarterPost() };
                 // The starters are saved at once, so the files keep the same ids on the next load;
                 // a templates.json that exists but cannot be read is left for a later load.
@@ -99,7 +99,7 @@ namespace ObneTix.Hansei.AddOns
             var entries = Read<List<JournalEntry>>("entries.json");
             // An entries.json that exists but cannot be read is not rewritten with this entry
             // alone; as with a failed write, the entry is then not on disk.
-            if (entries == null && File.Exists(P("entries.json")))
+            if (entries == null && File.Exists(FilePath("entries.json")))
                 return;
             entries = entries ?? new List<JournalEntry>();
             // Remove-then-add keeps ids unique and moves the updated entry to the end of the list.
@@ -130,7 +130,7 @@ namespace ObneTix.Hansei.AddOns
         {
             try
             {
-                var path = P(name);
+                var path = FilePath(name);
                 if (!File.Exists(path)) return null;
                 // A missing file, bad JSON or IO error all become null, and callers put defaults
                 // in its place.
@@ -148,7 +148,7 @@ namespace ObneTix.Hansei.AddOns
             {
                 Directory.CreateDirectory(Dir);
                 // A failed write is dropped silently; the data in memory is then not on disk.
-                File.WriteAllText(P(name), JsonSerializer.Serialize(value, Opt));
+                File.WriteAllText(FilePath(name), JsonSerializer.Serialize(value, Opt));
             }
             catch
             {
