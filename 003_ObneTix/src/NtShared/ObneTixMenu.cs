@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
 using NinjaTrader.Gui.Tools;
 
 // Several add-ons, one Control Center "New" menu. Each add-on's entry goes under
@@ -17,7 +16,7 @@ internal static class ObneTixMenu
     {
         // The root is found by its header text, so any top-level "ObneTix" entry from another
         // add-on is reused, not duplicated.
-        var root = (ItemsControl?)FindRoot(newMenu) ?? CreateRoot(newMenu);
+        var root = FindRoot(newMenu) ?? CreateRoot(newMenu);
         var item = new NTMenuItem { Header = header, Style = MenuStyle() };
         item.Click += onClick;
         root.Items.Add(item);

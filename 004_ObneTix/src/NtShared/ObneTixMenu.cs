@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
 using NinjaTrader.Gui.Tools;
 
 namespace ObneTix.NtShared
@@ -12,20 +11,20 @@ namespace ObneTix.NtShared
     {
         private const string RootHeader = "ObneTix";
 
-        /// <summary>Add a works-item under the shared root; returns the
+        /// <summary>Add a menu item under the shared root; returns the
         /// item so the caller can detach its handler on window destroy.</summary>
         public static NTMenuItem Add(NTMenuItem newMenu, string header, RoutedEventHandler onClick)
         {
             // The root is looked up by header text, so several add-ons share one "ObneTix" entry
             // instead of each adding its own; creation happens only when none is found.
-            ItemsControl root = (ItemsControl)FindRoot(newMenu) ?? (ItemsControl)CreateRoot(newMenu);
+            NTMenuItem root = FindRoot(newMenu) ?? CreateRoot(newMenu);
             NTMenuItem item = new NTMenuItem { Header = header, Style = MenuStyle() };
             item.Click += onClick;
             root.Items.Add(item);
             return item;
         }
 
-        /// <summary>Detach one works-item; drop the root if it empties.</summary>
+        /// <summary>Detach one menu item; drop the root if it empties.</summary>
         public static void Remove(NTMenuItem newMenu, NTMenuItem item)
         {
             NTMenuItem root = FindRoot(newMenu);
