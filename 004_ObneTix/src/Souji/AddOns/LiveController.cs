@@ -131,7 +131,7 @@ namespace ObneTix.Souji.AddOns
 
         /// <summary>Session prep: cancel leftover working orders and flatten
         /// all non-zero SIM positions. Returns (accounts, cancelled, flattened).</summary>
-        public (int, int, int) PrepSimSession()
+        public (int accounts, int cancelled, int flattened) PrepSimSession()
         {
             int accounts = 0;
             int cancelled = 0;

@@ -77,7 +77,7 @@ namespace ObneTix.Souji.AddOns
                 var prep = _ctl.PrepSimSession();
                 _status.Text = string.Format(
                     "Prepared {0} sim account(s): cancelled {1} order(s), flattened {2} position(s).",
-                    prep.Item1, prep.Item2, prep.Item3);
+                    prep.accounts, prep.cancelled, prep.flattened);
                 Refresh();
             }));
             root.Children.Add(bar);
