@@ -3,7 +3,7 @@ using NinjaTrader.Gui;
 using NinjaTrader.Gui.Tools;
 using NinjaTrader.NinjaScript;
 using ObneTix.Licensing;
-using ObneTix.Wpf.Activation; // LicenseFactory
+using ObneTix.Wpf.Activation;
 
 namespace ObneTix.Hansei.AddOns
 {
@@ -43,7 +43,7 @@ namespace ObneTix.Hansei.AddOns
             HanseiService.Instance.Start(cc.Dispatcher, License);
 
             // A lapsed license is announced at startup, not discovered mid-session.
-            ObneTix.Wpf.Activation.LicenseExpiredNotice.WatchAtStartup(License, "Hansei", cc);
+            LicenseExpiredNotice.WatchAtStartup(License, "Hansei", cc);
 
             // OnWindowDestroyed clears the reference, so the entry is not wired
             // twice without a teardown in between.

@@ -159,7 +159,7 @@ namespace ObneTix.Hansei.AddOns
             var scored = items.Where(i => i.Model.Score.Enabled && (i.IsScale || i.IsYesNo)).ToList();
             if (scored.Count == 0) return 0;
             double sum = scored.Where(i => i.Answered)
-                .Sum(i => i.IsScale ? (double)i.NumberValue.Value / i.ScaleMaxV : Blocks(i) ? 0 : 1);
+                .Sum(i => i.IsScale ? (double)i.NumberValue.Value / i.ScaleMax : Blocks(i) ? 0 : 1);
             return (int)Math.Round(100 * sum / scored.Count);
         }
 

@@ -42,8 +42,7 @@ namespace ObneTix.Hansei.AddOns
 
         private void HookAll()
         {
-            IEnumerable<Account> accounts = Account.All;
-            foreach (var account in accounts ?? Enumerable.Empty<Account>())
+            foreach (var account in Account.All ?? Enumerable.Empty<Account>())
             {
                 // Tracked by account name, so an account object that is rebuilt under a name
                 // already hooked is not hooked again.

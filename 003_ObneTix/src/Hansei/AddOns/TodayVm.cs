@@ -102,7 +102,7 @@ namespace ObneTix.Hansei.AddOns
         /// Same floor as ScaleOptions, so the slider range and the option list agree when ScaleMax
         /// is zero or negative.
         /// </summary>
-        public int ScaleMaxV => System.Math.Max(1, Model.ScaleMax);
+        public int ScaleMax => System.Math.Max(1, Model.ScaleMax);
         public string ScaleMinLabel => Model.ScaleMinLabel;
         public string ScaleMaxLabel => Model.ScaleMaxLabel;
         public bool HasScaleLabels => !string.IsNullOrEmpty(Model.ScaleMinLabel) || !string.IsNullOrEmpty(Model.ScaleMaxLabel);
@@ -116,14 +116,14 @@ namespace ObneTix.Hansei.AddOns
         {
             // An unanswered scale parks the thumb at the minimum without writing it, so Answered
             // stays false until the trader moves it.
-            get { var n = _number; return n.HasValue ? n.Value : ScaleMin; }
+            get => _number ?? ScaleMin;
             set
             {
                 // Math.Round uses banker's rounding, so 2.5 settles on 2 and 3.5 on 4.
                 var snapped = (int)System.Math.Round(value);
-                // The thumb is cast back to int? and set only when the whole number changes, so
-                // dragging within one step raises nothing.
-                if (Set(ref _number, (int?)snapped))
+                // The number is set only when the whole number changes, so dragging within one
+                // step raises nothing.
+                if (Set(ref _number, snapped))
                 {
                     Raise(nameof(ScaleReadout));
                     Touch();

@@ -4,7 +4,8 @@ using ObneTix.Hansei.Core;
 
 namespace ObneTix.Hansei.AddOns
 {
-    /// <summary>Screens 2 + 3: which checklist you're editing + its items.</summary>
+    /// <summary>The Fine-tune tab's data: which checklist you're editing and its items, the item
+    /// library, the new-item form, settings, tags and tilt-proof.</summary>
     public sealed class FineTuneVm : NotifyBase
     {
         // ----- phase tabs (pre / post) -----
@@ -21,7 +22,7 @@ namespace ObneTix.Hansei.AddOns
         public string EditingPhaseLabel => _editingPre ? "Pre-market checklist" : "Post-market review";
         private bool _editingPre = true;
 
-        // ----- checklist library (the user's own part bank) -----
+        // ----- checklist library (example items and the user's own) -----
         public ObservableCollection<LibraryGroupVm> Library { get; } = new ObservableCollection<LibraryGroupVm>();
         /// <summary>
         /// Only stored here; the filtering of Library by this text happens wherever the view reads

@@ -117,7 +117,7 @@ namespace ObneTix.Hansei.AddOns.Views
                 var readout = Text(item, nameof(ItemVm.ScaleReadout), 14, Gold, new Thickness(10, 0, 0, 0));
                 DockPanel.SetDock(readout, Dock.Right);
                 row.Children.Add(readout);
-                row.Children.Add(Bind(new Slider { Minimum = item.ScaleMin, Maximum = item.ScaleMaxV, TickFrequency = 1, TickPlacement = TickPlacement.BottomRight },
+                row.Children.Add(Bind(new Slider { Minimum = item.ScaleMin, Maximum = item.ScaleMax, TickFrequency = 1, TickPlacement = TickPlacement.BottomRight },
                     RangeBase.ValueProperty, item, nameof(ItemVm.ScaleValue), BindingMode.TwoWay));
                 box.Children.Add(row);
                 var labels = new DockPanel();
