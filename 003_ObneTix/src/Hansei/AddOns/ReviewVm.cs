@@ -78,7 +78,7 @@ namespace ObneTix.Hansei.AddOns
 
         /// <summary>Display names of the NinjaTrader accounts attached, "All accounts" first.</summary>
         public ObservableCollection<string> AccountOptions { get; } = new ObservableCollection<string>();
-        string _account = "All accounts";
+        string _account = JournalVm.AllAccounts;
         public string SelectedAccount { get => _account; set => Set(ref _account, value); }
         /// <summary>
         /// More than one entry is required because the first entry is the all-accounts option, so a

@@ -16,7 +16,7 @@ namespace ObneTix.Hansei.AddOns
         /// </summary>
         protected bool Set<T>(ref T field, T value, [System.Runtime.CompilerServices.CallerMemberName] string name = null)
         {
-            if (System.Collections.Generic.EqualityComparer<T>.Default.Equals(field, value)) return false;
+            if (EqualityComparer<T>.Default.Equals(field, value)) return false;
             field = value;
             Raise(name);
             return true;
