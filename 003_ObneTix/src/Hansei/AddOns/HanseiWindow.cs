@@ -4,7 +4,7 @@ using ObneTix.Hansei.AddOns.Views;
 
 namespace ObneTix.Hansei.AddOns
 {
-    /// <summary>The Hansei journal window (Tools → Hansei). Hosts the shell, bound to the
+    /// <summary>The Hansei journal window (New → ObneTix → Hansei). Hosts the shell, bound to the
     /// shared <see cref="HanseiService.Vm"/>. Opened via <see cref="ShowSingleton"/> so it
     /// doesn't spawn duplicate windows.</summary>
     public class HanseiWindow : NTWindow
